@@ -278,6 +278,7 @@ namespace Telranor
                                                       Assembly.GetExecutingAssembly().Location );
 
           startInfo.FileName              = "wyUpdate.exe";
+          startInfo.UseShellExecute       = true; //the default before .NET Core: finds wyUpdate.exe in WorkingDirectory
 
           if ( _settings.IsWyUpdateLogEnabled )
               AddLoggingToCommandLine( ref commandLine, startInfo.WorkingDirectory );
