@@ -102,18 +102,21 @@ namespace Telranor
         }
 
         [Fact]
-        public void StartUpdatesAndSchedulesTheNextCheckForTomorrow()
+        public void StartUpdatesAndSchedulesTheNextCheckForTheNextUpdateTime()
         {
+            DateTime now    = DateTime.Now;
             _manager.SetRandomMinuteDelay( 0 );
-            _manager.SetUpdateTime( new DateTime( 2013, 2, 20, 7, 30, 0 ) );
-            Assert.Contains( "Next update check scheduled for: " + DateTime.Today.AddDays( 1 ).AddHours( 7.5 ), Log );
+            _manager.SetUpdateTime( now.AddMinutes( 1 ) );
+            Assert.Contains( "Next update check scheduled for: " + now.AddMinutes( 1 ), Log );
+            _manager.SetUpdateTime( now );
+            Assert.Contains( "Next update check scheduled for: " + now.AddDays( 1 ), Log );
 
             Serve( "1.0", "2.0" );
             _manager.Start();
 
             Assert.Equal( UpdateCheckResult.NewUpdate, Result() );
             Assert.Equal( "2.0 app 2.0", Installed() );
-            Assert.Equal( 2, Log.Count( message => message.StartsWith( "Next update check scheduled for: " ) ) );
+            Assert.Equal( 3, Log.Count( message => message.StartsWith( "Next update check scheduled for: " ) ) );
 
             _manager.Stop();
             Assert.Contains( "Update check timer stopped.", Log );

@@ -452,8 +452,9 @@ namespace Telranor
                                           _settings.UpdateTime.Minute,
                                           _settings.UpdateTime.Second );
 
-          //Jump to next days update time:
-          nextUpdateTime    += TimeSpan.FromDays( 1 );
+          //Jump to next days update time if today's has passed:
+          if ( nextUpdateTime <= today )
+             nextUpdateTime    += TimeSpan.FromDays( 1 );
 
           //To avoid starting the update process from many users at once each users
           //update time should have a random delay added on:
